@@ -409,6 +409,12 @@ namespace RepGestionSQL
 					// On retire la connexion.
 					_ConnectionsAll.Remove(Connection);
 					_DbConnection2SqlConnection.Remove(Connection.DbConnection);
+					// Une connexion fermée n'est plus disponible.
+					SqlConnection[] Disponibles = _ConnectionsAvailable.ToArray();
+					_ConnectionsAvailable.Clear();
+					foreach (SqlConnection Disponible in Disponibles)
+						if (Disponible != Connection)
+							_ConnectionsAvailable.Enqueue(Disponible);
 					Connection.InUse = false;
 					Connection.DbConnection.Close();
 				}
@@ -1093,7 +1099,7 @@ namespace RepGestionSQL
 			}
 			catch (Exception e)
 			{
-				if (GetBaseIntegrity(e, SqlConnection))
+				if (!GetBaseIntegrity(e, SqlConnection))
 					SetBaseIntegrity(false);
 
 				throw;
@@ -1108,7 +1114,7 @@ namespace RepGestionSQL
 		{
 			Exception E = ex;
 
-			bool BaseIntegrity = (SqlConnection.State & ConnectionState.Broken) != ConnectionState.Broken && (SqlConnection.State & ConnectionState.Closed) != ConnectionState.Closed;
+			bool BaseIntegrity = (SqlConnection.State & ConnectionState.Broken) != ConnectionState.Broken && SqlConnection.State != ConnectionState.Closed;
 
 			while (E != null)
 			{

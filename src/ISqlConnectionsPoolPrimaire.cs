@@ -1,0 +1,9 @@
+namespace RepGestionSQL
+{
+	/// <summary>
+	/// Marque le pool de connexions principal.
+	/// </summary>
+	public interface ISqlConnectionsPoolPrimaire
+	{
+	}
+}
