@@ -1268,6 +1268,8 @@ namespace RepGestionSQL
 							throw e;
 					}
 				}
+
+				throw;
 			}
 
 			return true;

@@ -357,6 +357,9 @@ namespace RepGestionSQL.Tests
 			Assert.True(Pool.TestTable(_Traitment, Connection, "internaldatas"));
 			Assert.False(Pool.TestTable(_Traitment, Connection, "table_absente"));
 			Assert.ThrowsAny<DbException>(() => Pool.TestTable(_Traitment, Connection, "internaldatas WHERE"));
+			// Une erreur sans DbException interne, ici une connexion fermée, est relevée aussi.
+			Connection.Close();
+			Assert.Throws<InvalidOperationException>(() => Pool.TestTable(_Traitment, Connection, "table_absente"));
 		}
 
 		[Fact]
