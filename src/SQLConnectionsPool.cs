@@ -361,7 +361,7 @@ namespace RepGestionSQL
 						return Connection;
 					}
 
-					logs.Warning("La connexion SQL n°{0} a été réinitialisée, remplacement", (object)Connection.Id);
+					logs.Warning("La connexion SQL n°{0} a été réinitialisée, remplacement", Connection.Id);
 					Close(Connection);
 				}
 
@@ -501,7 +501,7 @@ namespace RepGestionSQL
 								// A large base is more than 110000 rows of magasin with
 								// quarantaine = 0; when its server differs from the advised
 								// major.minor, the older advised version is used instead.
-								SQLDirectReader SQLReader = new SQLDirectReader(Connection.DbConnection, TypeQuery.Scalar, string.Format("SELECT count(*) FROM magasin where quarantaine = 0"));
+								SQLDirectReader SQLReader = new SQLDirectReader(Connection.DbConnection, TypeQuery.Scalar, "SELECT count(*) FROM magasin where quarantaine = 0");
 								SQLReader.DatasTraitment += (Reader, SqlDataResult) =>
 								{
 									// Si plus de 110 000 enregistrements (on considère que l'on a une grosse base)
@@ -1027,10 +1027,8 @@ namespace RepGestionSQL
 				// Returns a copy so callers cannot change the pool's URL in place.
 				lock (_PoolAccessSyncObj)
 				{
-					VNWURL Result = _dbUrl;
-
-					if (Result != null)
-						return Result.Clone();
+					if (_dbUrl != null)
+						return _dbUrl.Clone();
 
 					return new VNWURL();
 				}
@@ -1040,11 +1038,9 @@ namespace RepGestionSQL
 			{
 				lock (_PoolAccessSyncObj)
 				{
-					VNWURL Result = _dbUrl;
-
 					// Any change of URL text, or an empty current host, closes all connections so
 					// none stay bound to the old server.
-					if (Result == null || value == null || Result.Host == "" || Result.ToString() != value.ToString())
+					if (_dbUrl == null || value == null || _dbUrl.Host == "" || _dbUrl.ToString() != value.ToString())
 					{
 						CloseConnections(new ProgressTraitment());
 						InvalidateSchema();
@@ -1166,7 +1162,7 @@ namespace RepGestionSQL
 			bool IsOk = false;
 
 			byte[] Random = new byte[8];
-			RandomNumberGenerator rngCsp = RNGCryptoServiceProvider.Create();
+			RandomNumberGenerator rngCsp = RandomNumberGenerator.Create();
 
 			rngCsp.GetBytes(Random);
 
@@ -1186,7 +1182,7 @@ namespace RepGestionSQL
 				};
 				SQLReader.Execute(Traitment);
 			}
-			catch { ;}
+			catch { }
 
 			return IsOk;
 		}
@@ -1414,7 +1410,7 @@ namespace RepGestionSQL
 
 		public void ChangeBDDTag(ProgressTraitment ChangeTraitment, DbConnection SqlConnection, string NewTag)
 		{
-			// On renseigne le BddNUR.
+			// On renseigne le tag de la base.
 			SetInternalDataValue(ChangeTraitment, SqlConnection, InternalDataTypes.TagBase, NewTag);
 			// Dès lors on peut encore réinitialiser.
 			_SetBaseUID(NewTag);
