@@ -19,7 +19,7 @@ using RepGestionSQL;
 namespace RepGestionSQL.Tests
 {
 	/// <summary>
-	/// Un test par travail du pool, sur la base de REPGESTIONSQL_URL ; chacun efface ce qu'il a créé.
+	/// Les tests du pool, sur la base de REPGESTIONSQL_URL ; chacun efface ce qu'il a créé.
 	/// </summary>
 	public class SqlConnectionsPoolTests : IDisposable
 	{
@@ -105,7 +105,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job01_DistribueEtReprendLesConnexions()
+		public void DistribueEtReprendLesConnexions()
 		{
 			SqlConnectionsPool SansUrl = new SqlConnectionsPool();
 			UEG_Exception Erreur = Assert.Throws<UEG_Exception>(() => SansUrl.GetConnection(_Traitment, 1000));
@@ -136,7 +136,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job02_PremiereConnexion()
+		public void PremiereConnexion()
 		{
 			List<string> Evenements = new List<string>();
 			SqlConnectionsPool Pool = new SqlConnectionsPool();
@@ -166,7 +166,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job02_RefusEtConnexionDeSecoursParLesGestionnaires()
+		public void RefusEtConnexionDeSecoursParLesGestionnaires()
 		{
 			SqlConnectionsPool Refus = NouveauPool();
 			Refus.PrepareOriginalSqlConnection += (SqlPool, Args) => Args.CancelConnection = true;
@@ -190,7 +190,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job03_ConnexionDeSecoursMalgreLeSchema()
+		public void ConnexionDeSecoursMalgreLeSchema()
 		{
 			// La préparation laisse la session dans une transaction en échec : le NUR et le schéma
 			// ne se lisent plus.
@@ -212,7 +212,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job04_FermeLesConnexions()
+		public void FermeLesConnexions()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -245,7 +245,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job05_AccesExclusif()
+		public void AccesExclusif()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			Pool.MaxConcurrentConnect = 2;
@@ -281,7 +281,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job06_Schema()
+		public void Schema()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			Assert.Equal(new List<string> { "data_name", "data_value" }, Pool.BaseSchema["internaldatas"]);
@@ -308,7 +308,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job07_TestConnector()
+		public void TestConnector()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -318,7 +318,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job08_IsSGBDMOverloaded()
+		public void IsSGBDMOverloaded()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -332,7 +332,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job09_DonneesInternes()
+		public void DonneesInternes()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -350,7 +350,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job10_TestTable()
+		public void TestTable()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -363,7 +363,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job11_TagDeBase()
+		public void TagDeBase()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -380,7 +380,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job12_ForceRemiseAJour()
+		public void ForceRemiseAJour()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			DbConnection Connection = Pool.GetConnection(_Traitment);
@@ -391,7 +391,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job13_ReglagesDuPlanificateur()
+		public void ReglagesDuPlanificateur()
 		{
 			// Une valeur propre à la session, autre que celle par défaut, pour voir qu'elle est relue.
 			SqlConnectionsPool Pool = NouveauPool();
@@ -419,7 +419,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job14_SignauxDeMiseAJourDuServeur()
+		public void SignauxDeMiseAJourDuServeur()
 		{
 			// Une version conseillée plus récente que le serveur : il n'est pas à jour.
 			Version Conseillee = LoadPack.PostgreSQL_Conseilleeold;
@@ -447,7 +447,7 @@ namespace RepGestionSQL.Tests
 		}
 
 		[Fact]
-		public void Job15_ArretDUneAttente()
+		public void ArretDUneAttente()
 		{
 			SqlConnectionsPool Pool = NouveauPool();
 			Pool.GetConnection(_Traitment);
